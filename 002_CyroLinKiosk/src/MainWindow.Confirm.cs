@@ -135,7 +135,7 @@ public partial class MainWindow
     {
         var p = _ctl.Participant;
         // Without a participant the checking loading view is shown instead.
-        if (p is null) return LoadingView(new Screen(ScreenKind.Checking));
+        if (p is null) return LoadingView(new Screen(ScreenKind.Loading));
         // The badge type used for the preview; null means no preview is drawn.
         var obj = _ctl.ObjectFor(p);
 
@@ -155,7 +155,7 @@ public partial class MainWindow
         // badge.
         switch (s.Confirm)
         {
-            case ConfirmKind.Printed:
+            case ConfirmKind.Reprint:
                 kicker = "BADGE ALREADY PRINTED";
                 title = "Need another copy?";
                 text = "Your badge was printed earlier. If you lost it or it was damaged, you can print it again.";
@@ -163,14 +163,14 @@ public partial class MainWindow
                 Add(Ui.Btn("Print again", Ui.BtnKind.Violet, () => Run(() => _ctl.PrintAsync()), "printer", 120, 36, 420));
                 Add(notMe);
                 break;
-            case ConfirmKind.Collected:
+            case ConfirmKind.AlreadyPrinted:
                 kicker = "BADGE ALREADY COLLECTED";
                 title = "You already have your badge";
                 text = "Your badge has already been printed. If you need a new one, please visit " + Support + ".";
                 Add(Ui.Btn("Done", Ui.BtnKind.Primary, () => { _ctl.GoHome(); return Task.CompletedTask; }, null, 120, 36, 320));
                 Add(notMe);
                 break;
-            case ConfirmKind.Printing:
+            case ConfirmKind.InProgress:
                 kicker = "PRINTING";
                 title = "Your badge is already printing";
                 text = "Please check the printer tray. If nothing comes out within a minute, ask a member of staff.";
@@ -212,7 +212,7 @@ public partial class MainWindow
 
         // The kicker is violet for a reprint and blue otherwise.
         var left = Ui.V(
-            Ui.T(kicker, 24, s.Confirm == ConfirmKind.Printed ? Theme.Violet : Theme.Blue, FontWeights.Bold),
+            Ui.T(kicker, 24, s.Confirm == ConfirmKind.Reprint ? Theme.Violet : Theme.Blue, FontWeights.Bold),
             Ui.M<TextBlock>(Ui.H(title, 64, width: 880), 0, 12, 0, 12),
             Ui.T(text, 30, Theme.Text2, width: 860),
             details,
@@ -223,7 +223,7 @@ public partial class MainWindow
 
         // A collected badge shows a state illustration instead of the preview and returns without
         // loading one.
-        if (s.Confirm == ConfirmKind.Collected)
+        if (s.Confirm == ConfirmKind.AlreadyPrinted)
         {
             // a collected badge replaces the preview with a state illustration
             var visual = Ui.V(
@@ -300,14 +300,14 @@ public partial class MainWindow
         {
             (PrintStage.Preparing, "Preparing your badge"),
             (PrintStage.Sending, "Sending it to the printer"),
-            (PrintStage.Printing, "Printing — almost there"),
+            (PrintStage.Waiting, "Printing — almost there"),
         };
         // The three stages are listed in enum order.
         var steps = new StackPanel { Margin = new Thickness(0, 48, 0, 0), HorizontalAlignment = HorizontalAlignment.Center };
         foreach (var (stage, label) in stages)
         {
             // Relies on the enum order. Example: at Sending, Preparing shows a check, Sending a
-            // spinner and Printing a clock.
+            // spinner and Waiting a clock.
             var done = stage < s.Stage;
             var current = stage == s.Stage;
             FrameworkElement mark = done ? Icons.Make("check-circle", 44, Theme.Ok)
@@ -364,7 +364,7 @@ public partial class MainWindow
     private FrameworkElement PrintFailedView(Screen s)
     {
         // A missing failure is treated as a printer error.
-        var t = ScreenRules.Describe(s.Failure.GetValueOrDefault(PrintFailure.PrinterError));
+        var t = ScreenRules.Describe(s.Failure.GetValueOrDefault(PrintFailure.Failed));
         // Keeps the previous staff detail when the screen brings none.
         _staffDetail = s.StaffDetail ?? _staffDetail;
         // A message from the controller overrides the standard text.

@@ -350,6 +350,6 @@ public partial class MainWindow
     /// Scans are ignored while booting, signing in, blocked, checking, searching or printing; every
     /// other screen accepts them.
     /// </summary>
-    private static bool ScanAllowedOn(ScreenKind k) => k is not (ScreenKind.Boot or ScreenKind.Activate or ScreenKind.Checking
-        or ScreenKind.Ready or ScreenKind.Blocked or ScreenKind.Searching or ScreenKind.Printing);
+    private static bool ScanAllowedOn(ScreenKind k) => k is not (ScreenKind.Boot or ScreenKind.Activate or ScreenKind.Loading
+        or ScreenKind.PrinterCheck or ScreenKind.Blocked or ScreenKind.Searching or ScreenKind.Printing);
 }

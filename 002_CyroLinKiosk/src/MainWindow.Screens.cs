@@ -68,34 +68,34 @@ public partial class MainWindow
         // These three screens use the whole 1080-pixel height because Render gives them no header
         // or footer.
         bool fullFrame = s.Kind is ScreenKind.Boot or ScreenKind.Activate or ScreenKind.Idle;
-        // Unknown kinds fall back to the loading view. For SearchEmpty, "your " is cut from the
+        // Unknown kinds fall back to the loading view. For NoResults, "your " is cut from the
         // prompt, so "your name or email" reads "search by name or email".
         FrameworkElement content = s.Kind switch
         {
-            ScreenKind.Boot or ScreenKind.Checking or ScreenKind.Ready => LoadingView(s),
+            ScreenKind.Boot or ScreenKind.Loading or ScreenKind.PrinterCheck => LoadingView(s),
             ScreenKind.Activate => ActivateView(),
             ScreenKind.Blocked => BlockedView(s),
             ScreenKind.Idle => IdleView(),
             ScreenKind.Home => HomeView(),
             ScreenKind.Category => CategoryView(),
-            ScreenKind.SearchName => SearchView(s),
+            ScreenKind.Search => SearchView(s),
             ScreenKind.Searching => Centered(Ui.V(
                 Center(Ui.Spinner(140, Theme.Blue)),
                 Ui.M<TextBlock>(Ui.H(s.Message ?? "Searching…", 52, align: TextAlignment.Center, width: double.PositiveInfinity), 0, 40, 0, 0))),
-            ScreenKind.SearchResults => ResultsView(),
-            ScreenKind.SearchEmpty => MessageView("search", "info", "We couldn’t find you",
+            ScreenKind.Results => ResultsView(),
+            ScreenKind.NoResults => MessageView("search", "info", "We couldn’t find you",
                 s.Message ?? "Please check the spelling and try again. You can search by " + _ctl.SearchPrompt.Replace("your ", "") + ".",
                 ("Search again", Ui.BtnKind.Primary, "search", () => { _ctl.Back(); return Task.CompletedTask; }),
                 ("Start over", Ui.BtnKind.Light, null, () => { _ctl.GoHome(); return Task.CompletedTask; })),
-            ScreenKind.SearchAmbiguous => MessageView("user", "info", "Lots of people match that search", "Type your first name and last name together, for example “Sara Ahmed”, so we can find you.",
+            ScreenKind.TooMany => MessageView("user", "info", "Lots of people match that search", "Type your first name and last name together, for example “Sara Ahmed”, so we can find you.",
                 ("Search again", Ui.BtnKind.Primary, "search", () => { _ctl.Back(); return Task.CompletedTask; }),
                 ("Start over", Ui.BtnKind.Light, null, () => { _ctl.GoHome(); return Task.CompletedTask; })),
-            ScreenKind.SearchError => MessageView(s.Failure == PrintFailure.Offline ? "wifi-off" : "alert", "warn",
-                s.Failure == PrintFailure.Offline ? "Connection problem" : "Something went wrong",
-                s.Failure == PrintFailure.Offline ? "We couldn’t reach the event system just now. Please try again in a moment." : "We couldn’t complete your search. Please try again.",
+            ScreenKind.SearchFailed => MessageView(s.Failure == PrintFailure.Network ? "wifi-off" : "alert", "warn",
+                s.Failure == PrintFailure.Network ? "Connection problem" : "Something went wrong",
+                s.Failure == PrintFailure.Network ? "We couldn’t reach the event system just now. Please try again in a moment." : "We couldn’t complete your search. Please try again.",
                 ("Try again", Ui.BtnKind.Primary, "refresh", () => { _ctl.Back(); return Task.CompletedTask; }),
                 ("Start over", Ui.BtnKind.Light, null, () => { _ctl.GoHome(); return Task.CompletedTask; })),
-            ScreenKind.Disabled => MessageView("idcard", "warn",
+            ScreenKind.DisabledParticipant => MessageView("idcard", "warn",
                 "We can’t print this badge here",
                 "Your registration needs a quick check by our team. Please visit " + Support + " and they’ll help you right away.",
                 ("Done", Ui.BtnKind.Primary, null, () => { _ctl.GoHome(); return Task.CompletedTask; }),
@@ -104,7 +104,7 @@ public partial class MainWindow
             ScreenKind.Printing => PrintingView(s),
             ScreenKind.Success => SuccessView(s),
             ScreenKind.PrintFailed => PrintFailedView(s),
-            ScreenKind.HelpDesk => MessageView("info", "info", "Please visit the help desk",
+            ScreenKind.Help => MessageView("info", "info", "Please visit the help desk",
                 HelpText(s.Message) + " Please visit " + Support + " — our team will help you.",
                 ("Done", Ui.BtnKind.Primary, null, () => { _ctl.GoHome(); return Task.CompletedTask; }),
                 ("Back", Ui.BtnKind.Light, "arrow-left", () => { _ctl.Back(); return Task.CompletedTask; })),
@@ -177,7 +177,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Boot, Checking and Ready map to step 0, 1 and 2. Example: on Ready the first two rows show
+    /// Boot, Loading and PrinterCheck map to step 0, 1 and 2. Example: on PrinterCheck the first two rows show
     /// green checks and the printer row a spinner.
     /// </summary>
     private FrameworkElement LoadingView(Screen s)
@@ -185,7 +185,7 @@ public partial class MainWindow
         // top-to-bottom boot: server, event config, printer — done ✓, current spinner, next clock
         string[] labels = { "Connecting to CyroLin", "Loading event settings", "Checking the badge printer" };
         // Any other kind sent here, such as the fallback in BuildScreen, shows step 0.
-        int step = s.Kind == ScreenKind.Ready ? 2 : s.Kind == ScreenKind.Checking ? 1 : 0;
+        int step = s.Kind == ScreenKind.PrinterCheck ? 2 : s.Kind == ScreenKind.Loading ? 1 : 0;
         var steps = new StackPanel { Margin = new Thickness(0, 48, 0, 0), HorizontalAlignment = HorizontalAlignment.Center };
         for (var i = 0; i < labels.Length; i++)
         {
@@ -718,7 +718,7 @@ public partial class MainWindow
             Margin = new Thickness(0, 20, 0, 0),
         };
         // Participants get a Search by name button unless they came from the search screen.
-        if (!staffTest && _ctl.Screen.Kind != ScreenKind.SearchName)
+        if (!staffTest && _ctl.Screen.Kind != ScreenKind.Search)
         {
             var byName = Ui.Btn("Search by name", Ui.BtnKind.Light,
                 () => { HideOverlay(); _ctl.Start(); return Task.CompletedTask; }, "search", 100, 32, 380);
@@ -755,7 +755,7 @@ public partial class MainWindow
         if (!ReferenceEquals(_camera, cam)) { await cam.DisposeAsync(); return; }
         // On failure the status goes to the staff panel row, the last error and the log, the
         // camera is released and the participant is told to search by name.
-        if (start.Status != CameraStartStatus.Ok)
+        if (start.Status != CameraStartStatus.Started)
         {
             _cameraInfo = $"{start.Status}{(start.CameraName is null ? "" : " (" + start.CameraName + ")")} — {start.StaffHint}";
             _lastError = "Camera: " + start.StaffHint;

@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         // accepts one, the current query is snapshotted before this character is typed below.
         if (ScanAllowedOn(_ctl.Screen.Kind) && _scan.Char(e.Text, DateTime.UtcNow))
             _queryBeforeScan = _ctl.Query;
-        var needsKeyboardNormalizer = _ctl.Screen.Kind is ScreenKind.Activate or ScreenKind.SearchName;
+        var needsKeyboardNormalizer = _ctl.Screen.Kind is ScreenKind.Activate or ScreenKind.Search;
         if (needsKeyboardNormalizer)
         {
             foreach (var ch in e.Text)
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
             {
                 // The wedge's characters were already typed into the search text, so the query
                 // from before the scan is restored before the lookup replaces the screen.
-                if (_ctl.Screen.Kind == ScreenKind.SearchName) _ctl.Query = _queryBeforeScan;
+                if (_ctl.Screen.Kind == ScreenKind.Search) _ctl.Query = _queryBeforeScan;
                 // Fire-and-forget through Run, which logs failures and shows the error overlay.
                 _ = Run(() => _ctl.ScanAsync(code));
                 e.Handled = true;
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         }
 
         // Physical keyboard on the login and search screens
-        if (_overlay is OverlayKind.None && _ctl.Screen.Kind is ScreenKind.SearchName or ScreenKind.Activate
+        if (_overlay is OverlayKind.None && _ctl.Screen.Kind is ScreenKind.Search or ScreenKind.Activate
             && HandlePhysicalKey(e)) { e.Handled = true; return; }
 
         // Escape closes an open camera screen

@@ -168,7 +168,7 @@ public sealed class KioskController
                 LastPrinterName = o.Printer.Name;
                 Show(new Screen(ScreenKind.Blocked)
                 {
-                    Blocked = st == PrinterState.PaperOut ? BlockedReason.PaperOut : BlockedReason.PrinterOffline,
+                    Blocked = st == PrinterState.PaperOut ? BlockedReason.PrinterPaperOut : BlockedReason.PrinterUnavailable,
                     StaffDetail = st == PrinterState.NotFound
                         ? $"Windows printer “{o.Printer.WindowsName}” is not installed on this PC"
                         : st.ToString().ToLowerInvariant(),

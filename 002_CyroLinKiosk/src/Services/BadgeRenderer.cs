@@ -123,7 +123,7 @@ public static class BadgeRenderer
             {
                 BadgeLayout.ItemKind.Text => TextElement(item),
                 BadgeLayout.ItemKind.Image => ImageElement(item, assets),
-                BadgeLayout.ItemKind.QrCode => QrElement(item),
+                BadgeLayout.ItemKind.Qr => QrElement(item),
                 BadgeLayout.ItemKind.Shape => ShapeElement(item),
                 _ => null,
             };

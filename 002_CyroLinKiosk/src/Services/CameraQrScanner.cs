@@ -76,7 +76,7 @@ public sealed class CameraQrScanner : IAsyncDisposable
         // Reached when no group has an infrared preview or record source, including when no
         // devices are found at all.
         if (group == null || info == null)
-            return new CameraStartResult(false, "No camera found.");
+            return new CameraStartResult(CameraStartStatus.NoCamera);
 
         try
         {
@@ -112,15 +112,22 @@ public sealed class CameraQrScanner : IAsyncDisposable
             if (status != MediaFrameReaderStartStatus.Success)
             {
                 await DisposeAsync();
-                return new CameraStartResult(false, "Reader failed to start: " + status);
+                return new CameraStartResult(CameraStartStatus.Failed, Detail: "Reader failed to start: " + status);
             }
 
-            return new CameraStartResult(true, group.DisplayName);
+            return new CameraStartResult(CameraStartStatus.Started, group.DisplayName);
         }
         catch (Exception ex)
         {
             await DisposeAsync();
-            return new CameraStartResult(false, ex.Message);
+            // 0xC00D3704: the camera hardware could not start streaming, as when another app holds it.
+            var status = ex switch
+            {
+                UnauthorizedAccessException => CameraStartStatus.AccessDenied,
+                COMException { HResult: unchecked((int)0xC00D3704) } => CameraStartStatus.InUse,
+                _ => CameraStartStatus.Failed,
+            };
+            return new CameraStartResult(status, Detail: ex.Message);
         }
     }
 

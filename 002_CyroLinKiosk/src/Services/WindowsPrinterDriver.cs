@@ -44,7 +44,7 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
         {
             // A spooler exception while opening the server or finding the queue is reported as a
             // disconnected printer.
-            return PrintOutcome.Fail(PrintFailure.PrinterOffline, "Printer disconnected", ex.Message);
+            return PrintOutcome.Fail(PrintFailure.PrinterDisconnected, "Printer disconnected", ex.Message);
         }
 
         if (queue is null)
@@ -52,7 +52,7 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
             // Disposed by hand here because the using block that owns the server only starts after
             // this null check.
             server.Dispose();
-            return PrintOutcome.Fail(PrintFailure.PrinterOffline, "Printer disconnected", $"Print queue “{r.Printer.WindowsName}” was not found on this PC.");
+            return PrintOutcome.Fail(PrintFailure.PrinterDisconnected, "Printer disconnected", $"Print queue “{r.Printer.WindowsName}” was not found on this PC.");
         }
         using (server)
         using (queue)
@@ -60,12 +60,12 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
             // The printer state is checked before rendering, so no job is sent to a printer that
             // already reports a problem.
             var state = WindowsPrinterStatus.StateOf(queue);
-            if (state == PrinterState.OutOfPaper)
+            if (state == PrinterState.PaperOut)
                 return PrintOutcome.Fail(PrintFailure.OutOfPaper, "Out of paper", "Printer reports media out.");
             if (state == PrinterState.Offline)
-                return PrintOutcome.Fail(PrintFailure.PrinterOffline, "Printer disconnected", "Printer is offline.");
+                return PrintOutcome.Fail(PrintFailure.PrinterDisconnected, "Printer disconnected", "Printer is offline.");
             if (state == PrinterState.Error)
-                return PrintOutcome.Fail(PrintFailure.JobFailed, "Print job failed", "Printer reports an error (jam, door open or needs attention).");
+                return PrintOutcome.Fail(PrintFailure.Failed, "Print job failed", "Printer reports an error (jam, door open or needs attention).");
 
             // Every sheet becomes one page, but media size and orientation below come only from
             // the first page and are shared by all of them.
@@ -116,14 +116,14 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
             }
             catch (System.Printing.PrintSystemException ex)
             {
-                return PrintOutcome.Fail(PrintFailure.PrinterOffline, "Printer disconnected", ex.Message);
+                return PrintOutcome.Fail(PrintFailure.PrinterDisconnected, "Printer disconnected", ex.Message);
             }
             catch (InvalidOperationException ex)
             {
-                return PrintOutcome.Fail(PrintFailure.JobFailed, "Print job failed", ex.Message);
+                return PrintOutcome.Fail(PrintFailure.Failed, "Print job failed", ex.Message);
             }
 
-            progress.Report(PrintStage.Printing);
+            progress.Report(PrintStage.Waiting);
             // A TimeoutSec of zero or less becomes 30 s, and the result is clamped to 5–180 s, so
             // 2 gives 5 s and 400 gives 180 s.
             var timeout = TimeSpan.FromSeconds(Math.Clamp(r.Printer.Settings.Preferences.TimeoutSec <= 0 ? 30 : r.Printer.Settings.Preferences.TimeoutSec, 5, 180));
@@ -146,24 +146,24 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
                 {
                     seen = true;
                     info.Refresh();
-                    if (info.IsPaperOut || st == PrinterState.OutOfPaper) { TryCancel(info); return PrintOutcome.Fail(PrintFailure.OutOfPaper, "Out of paper", "Printer reported media out during the job."); }
-                    if (info.IsOffline || st == PrinterState.Offline) { TryCancel(info); return PrintOutcome.Fail(PrintFailure.PrinterOffline, "Printer disconnected", "Printer went offline during the job."); }
+                    if (info.IsPaperOut || st == PrinterState.PaperOut) { TryCancel(info); return PrintOutcome.Fail(PrintFailure.OutOfPaper, "Out of paper", "Printer reported media out during the job."); }
+                    if (info.IsOffline || st == PrinterState.Offline) { TryCancel(info); return PrintOutcome.Fail(PrintFailure.PrinterDisconnected, "Printer disconnected", "Printer went offline during the job."); }
                     // A job that was deleted without being printed also counts as a failure.
                     if (info.IsInError || info.IsBlocked || info.IsUserInterventionRequired || (info.IsDeleted && !info.IsPrinted))
-                    { TryCancel(info); return PrintOutcome.Fail(PrintFailure.JobFailed, "Print job failed", "The spooler reported an error for the job."); }
+                    { TryCancel(info); return PrintOutcome.Fail(PrintFailure.Failed, "Print job failed", "The spooler reported an error for the job."); }
                     if (info.IsPrinted || info.IsCompleted) return PrintOutcome.Ok();
                     // The job is still queued with no problem reported, so polling continues.
                     continue;
                 }
                 // Job already left the queue. If printer-level state shows a problem, report it; otherwise treat as printed.
-                if (st == PrinterState.OutOfPaper) return PrintOutcome.Fail(PrintFailure.OutOfPaper, "Out of paper", "Printer reported media out.");
-                if (st == PrinterState.Offline) return PrintOutcome.Fail(PrintFailure.PrinterOffline, "Printer disconnected", "Printer is offline.");
-                if (st == PrinterState.Error) return PrintOutcome.Fail(PrintFailure.JobFailed, "Print job failed", "Printer reports an error.");
+                if (st == PrinterState.PaperOut) return PrintOutcome.Fail(PrintFailure.OutOfPaper, "Out of paper", "Printer reported media out.");
+                if (st == PrinterState.Offline) return PrintOutcome.Fail(PrintFailure.PrinterDisconnected, "Printer disconnected", "Printer is offline.");
+                if (st == PrinterState.Error) return PrintOutcome.Fail(PrintFailure.Failed, "Print job failed", "Printer reports an error.");
                 // A job that was never seen is treated as printed only after 3 s, giving the
                 // spooler time to list it first.
                 if (seen || (DateTime.UtcNow - started) > TimeSpan.FromSeconds(3)) return PrintOutcome.Ok();
             }
-            return PrintOutcome.Fail(PrintFailure.JobFailed, "No confirmation", $"The printer did not confirm the job within {timeout.TotalSeconds:0} seconds.");
+            return PrintOutcome.Fail(PrintFailure.Failed, "No confirmation", $"The printer did not confirm the job within {timeout.TotalSeconds:0} seconds.");
         }
     }
 

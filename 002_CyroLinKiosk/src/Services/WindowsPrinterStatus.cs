@@ -20,7 +20,7 @@ public sealed class WindowsPrinterStatus : IPrinterStatusProvider
     /// <summary>Resolves a configured queue name (short name, .NET FullName, or UNC path) to a queue on this host.</summary>
     public static PrintQueue? Find(LocalPrintServer server, string? name)
     {
-        // A blank name resolves to no queue, which GetState reports as Unavailable.
+        // A blank name resolves to no queue, which GetState reports as NotFound.
         if (string.IsNullOrWhiteSpace(name)) return null;
         try { return server.GetPrintQueue(name); }   // short name or FullName
         catch (PrintQueueException) { }
@@ -42,13 +42,13 @@ public sealed class WindowsPrinterStatus : IPrinterStatusProvider
         // so a queue that is both offline and out of paper reports Offline.
         q.Refresh();
         if (q.IsOffline || q.IsNotAvailable || q.IsPendingDeletion) return PrinterState.Offline;
-        if (q.IsOutOfPaper) return PrinterState.OutOfPaper;
+        if (q.IsOutOfPaper) return PrinterState.PaperOut;
         if (q.IsPaperJammed || q.IsDoorOpened || q.IsInError || q.IsOutOfMemory || q.NeedUserIntervention) return PrinterState.Error;
         if (q.IsBusy || q.IsPrinting || q.IsProcessing || q.IsWaiting) return PrinterState.Busy;
         return PrinterState.Ready;
     }
 
-    /// <summary>Live state of the configured queue, or <see cref="PrinterState.Offline"/>/<see cref="PrinterState.Unavailable"/> if it can't be found/queried.</summary>
+    /// <summary>Live state of the configured queue, or <see cref="PrinterState.Offline"/>/<see cref="PrinterState.NotFound"/> if it can't be found/queried.</summary>
     public PrinterState GetState(string? windowsPrinterName)
     {
         try
@@ -57,7 +57,7 @@ public sealed class WindowsPrinterStatus : IPrinterStatusProvider
             using var queue = Find(server, windowsPrinterName);
             // Both the server and the found queue are disposed when the call returns, and a
             // spooler failure anywhere here reports Offline.
-            return queue == null ? PrinterState.Unavailable : StateOf(queue);
+            return queue == null ? PrinterState.NotFound : StateOf(queue);
         }
         catch (PrintSystemException) { return PrinterState.Offline; }
     }

@@ -15,7 +15,7 @@ public static class Ui
     public enum BtnKind { Primary, Violet, Light, Ghost, Dark, Ok }
 
     public static TextBlock T(string text, double size, Brush? color = null, FontWeight? weight = null,
-        bool display = false, TextAlignment align = TextAlignment.Left, double maxWidth = double.PositiveInfinity) =>
+        bool display = false, TextAlignment align = TextAlignment.Left, double width = double.PositiveInfinity, bool wrap = true) =>
         new()
         {
             Text = text,
@@ -23,15 +23,15 @@ public static class Ui
             Foreground = color ?? Theme.Text,
             FontWeight = weight ?? FontWeights.Normal,
             FontFamily = display ? Theme.Display : Theme.Body,
-            TextWrapping = TextWrapping.Wrap,
+            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
             TextAlignment = align,
-            MaxWidth = maxWidth,
+            MaxWidth = width,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
 
     public static TextBlock H(string text, double size = 64, Brush? color = null,
-        TextAlignment align = TextAlignment.Left, double maxWidth = double.PositiveInfinity) =>
-        T(text, size, color, FontWeights.ExtraBold, display: true, align: align, maxWidth: maxWidth);
+        TextAlignment align = TextAlignment.Left, double width = double.PositiveInfinity, bool wrap = true) =>
+        T(text, size, color, FontWeights.ExtraBold, display: true, align: align, width: width, wrap: wrap);
 
     /// <summary>Full-width rounded touch button with optional leading icon.</summary>
     public static Button Btn(string label, BtnKind kind, Func<Task>? onClick, string? icon = null,
