@@ -137,6 +137,8 @@ public static class BadgeLayout
         if (src == "event:banner") return ev.BannerAssetId;
         if (src.StartsWith("attr:", StringComparison.Ordinal))
             src = values.TryGetValue(src[5..], out var v) ? v : "";
+        else if (src.StartsWith('{'))
+            src = BadgeElement.ResolveText(src, values);
         // Anything not in "asset:{integer}" form, such as "asset:abc", gives null.
         return src.StartsWith("asset:", StringComparison.Ordinal) && int.TryParse(src.AsSpan(6), out int id) ? id : null;
     }

@@ -34,13 +34,14 @@ public static class SearchValidator
     /// display only; the value the user types is still looked up server-side.</summary>
     public static string PromptFor(IReadOnlyList<SearchField> fields)
     {
-        // Each label is split on spaces. A word longer than one character that is already all
-        // upper case is kept as is; any other word is lowercased, so "Registration ID" becomes
-        // "registration ID". Distinct runs after this, so "Name" and "name" collapse to one entry.
+        // Each label is split on spaces. In a multi-word label, a word longer than one character
+        // that is already all upper case is kept as is; any other word is lowercased, so
+        // "Registration ID" becomes "registration ID" and "SPEAKER" becomes "speaker". Distinct
+        // runs after this, so "Name" and "name" collapse to one entry.
         var labels = fields.Select(f => string.Join(' ', f.Label.Split(' ').Select(w =>
-                         // Keep acronyms (ID) as the owner configured them; otherwise read the name out in
-                         // lower case, so a stored all-caps code (SPEAKER) reads as an ordinary word.
-                         w.Length > 1 && w == w.ToUpperInvariant() ? w : w.ToLowerInvariant())))
+                         // Keep acronyms (ID) in multi-word names as the owner configured them; otherwise read
+                         // the name out in lower case, so a stored all-caps code (SPEAKER) reads as an ordinary word.
+                         f.Label.Contains(' ') && w.Length > 1 && w == w.ToUpperInvariant() ? w : w.ToLowerInvariant())))
                      .Distinct().ToList();
         if (labels.Count == 0) return "your name or registration ID";
         // The last label is joined with "or" and the earlier ones with commas: ["name", "email",

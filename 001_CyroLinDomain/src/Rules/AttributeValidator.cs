@@ -72,10 +72,8 @@ public static class AttributeValidator
     public static Result Validate(AttributeDef a, string? raw, DateOnly today)
     {
         var v = (raw ?? "").Trim();
-        // Control characters are stripped only when the first character is one; all of them are
-        // then removed except newlines, and a value whose control characters appear only later
-        // keeps them.
-        if (v.Length > 0 && char.IsControl(v[0]))
+        // Whenever the value holds a control character, all of them are removed except newlines.
+        if (v.Any(char.IsControl))
             v = new string(v.Where(c => !char.IsControl(c) || c == '\n').ToArray());
 
         // Emptiness is judged after trimming, so whitespace-only input counts as empty; an

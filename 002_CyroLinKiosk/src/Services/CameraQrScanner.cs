@@ -1,5 +1,5 @@
 /*
- * Opens a shared, read-only capture of an infrared camera through Windows Media Capture, copies
+ * Opens a shared, read-only capture of a colour camera through Windows Media Capture, copies
  * each frame as BGRA bytes into a WPF WriteableBitmap for preview, and runs _decoder on the frames
  * until the first result is raised through Decoded. StartAsync picks the device and format and
  * starts a frame reader. The reader's FrameArrived handler, OnFrame, runs off the UI thread and
@@ -63,17 +63,17 @@ public sealed class CameraQrScanner : IAsyncDisposable
     public async Task<CameraStartResult> StartAsync(string? preferredName)
     {
         var groups = await MediaFrameSourceGroup.FindAllAsync();
-        // Infrared preview/record sources only. A device whose name matches the
+        // Colour preview/record sources only. A device whose name matches the
         // preference ranks first, then a front-panel camera.
         var (group, info) = groups
             .Select(g => (Group: g, Source: g.SourceInfos.FirstOrDefault(s =>
-                s.SourceKind == MediaFrameSourceKind.Infrared && s.MediaStreamType is MediaStreamType.VideoPreview or MediaStreamType.VideoRecord)))
+                s.SourceKind == MediaFrameSourceKind.Color && s.MediaStreamType is MediaStreamType.VideoPreview or MediaStreamType.VideoRecord)))
             .Where(x => x.Source != null)
             .OrderByDescending(x => !string.IsNullOrWhiteSpace(preferredName)
                 && x.Group.DisplayName.Contains(preferredName!, StringComparison.OrdinalIgnoreCase))
             .ThenByDescending(x => x.Source!.DeviceInformation?.EnclosureLocation?.Panel == Panel.Front)
             .FirstOrDefault();
-        // Reached when no group has an infrared preview or record source, including when no
+        // Reached when no group has a colour preview or record source, including when no
         // devices are found at all.
         if (group == null || info == null)
             return new CameraStartResult(CameraStartStatus.NoCamera);

@@ -186,7 +186,7 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
         var page = new Canvas { Width = pageWidth, Height = pageHeight, Background = Brushes.White };
         double leftDip = BadgeLayout.MmToDip(settings.Margins.Left + settings.Calibration.OffsetX);
         double topDip = BadgeLayout.MmToDip(settings.Margins.Top + settings.Calibration.OffsetY);
-        if (settings.PageSize == "badge" || settings.Layout.Mode != "multi")
+        if (settings.PageSize == "badge" || settings.Layout.Mode != "grid")
         {
             if (settings.Layout.AutoCenter)
             {
