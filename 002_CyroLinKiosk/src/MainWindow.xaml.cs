@@ -253,10 +253,11 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Any mouse press or touch anywhere in the window reports activity to the controller,
-    /// including presses that land on overlays.
+    /// except while the "Are you still there?" prompt is up: its own buttons report it, and a
+    /// press that dismissed the prompt first would take the button away before its click.
     /// </summary>
-    private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs e) => _ctl.Touch();
-    private void Window_PreviewTouchDown(object sender, TouchEventArgs e) => _ctl.Touch();
+    private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs e) { if (_overlay != OverlayKind.StillThere) _ctl.Touch(); }
+    private void Window_PreviewTouchDown(object sender, TouchEventArgs e) { if (_overlay != OverlayKind.StillThere) _ctl.Touch(); }
 
     /// <summary>Hidden staff entry: tap the bottom-right corner 5 times within 3 seconds.</summary>
     private void StaffCorner_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
