@@ -65,9 +65,11 @@ public sealed class SeedParticipant
 public sealed class KioskStore
 {
     private sealed class Session(string kioskCode) { public string KioskCode = kioskCode; public bool Replaced; }
-    private sealed record Job(int ParticipantId, ObjectInfo Object, PrintJob Print) { public FailBody? Failure; }
+    /// <summary>A new print job; Authorization is the index of the authorization a reprint uses.</summary>
+    private sealed record Job(int ParticipantId, ObjectInfo Object, PrintJob Print) { public FailBody? Failure; public int? Authorization; }
 
     private readonly string _path;
+    private readonly string _media;
     private readonly object _gate = new();
     private byte[] _bytes = [];
     private SeedData _data = new();
@@ -84,7 +86,7 @@ public sealed class KioskStore
     private readonly Dictionary<(int Participant, int Index), int> _authUses = new();
     private long _nextJobId = 1001;
 
-    public KioskStore(string dataFile) => _path = dataFile;
+    public KioskStore(string dataFile, string mediaFolder) => (_path, _media) = (dataFile, mediaFolder);
 
     /// <summary>The seed data, read again when the file's content has changed.</summary>
     private SeedData Data()
@@ -148,7 +150,13 @@ public sealed class KioskStore
         }
     }
 
-    /// <summary>Why bootstrap would refuse this kiosk, or null when it may serve.</summary>
+    /// <summary>Runs a call that serves visitors: a blocked kiosk gets bootstrap's refusal instead.</summary>
+    public IResult Serve(HttpRequest request, Func<SeedKiosk, IResult> call) =>
+        Call(request, (k, _) => BlockedFor(k) is { } b
+            ? Fail(b.Code, b.Message, 403, new BlockedInfo { EventName = _eventInfo.Name, SupportContact = _data.SupportContact })
+            : call(k));
+
+    /// <summary>Why Serve would refuse this kiosk, or null when it may serve.</summary>
     private (string Code, string Message)? BlockedFor(SeedKiosk k) =>
         k.Status == KioskStatus.Pending ? (Pending, $"Station {k.KioskCode} is registered but pending.")
         : k.Status == KioskStatus.Inactive ? (Inactive, $"Station {k.KioskCode} is deactivated.")
@@ -163,8 +171,6 @@ public sealed class KioskStore
     public IResult Bootstrap(SeedKiosk k)
     {
         var d = Data();
-        if (BlockedFor(k) is { } b)
-            return Fail(b.Code, b.Message, 403, new BlockedInfo { EventName = _eventInfo.Name, SupportContact = d.SupportContact });
         return Ok(new BootstrapData
         {
             ConfigVersion = _configVersion, Kiosk = Info(k), Event = _eventInfo, Objects = d.Objects,
@@ -229,6 +235,8 @@ public sealed class KioskStore
         {
             PrintRules.KioskActionKind.Print => ("print", null),
             PrintRules.KioskActionKind.Reprint => ("reprint", null),
+            // An open authorization reads AlreadyPrinted only where the kiosk allows no reprints.
+            PrintRules.KioskActionKind.AlreadyPrinted when decision.Reason == "Reprint Authorized" => ("blocked", "reprint-disabled"),
             PrintRules.KioskActionKind.AlreadyPrinted => ("already", null),
             _ => ("blocked", decision.Reason switch { "participant" => null, "in-flight" => "in-flight", _ => "event-closed" }),
         };
@@ -252,7 +260,7 @@ public sealed class KioskStore
         return Ok(detail);
     }
 
-    /// <summary>Records a Submitted job when the participant may print now; a reprint takes one use of the open authorization.</summary>
+    /// <summary>Records a Submitted job when the participant may print now; a reprint notes the open authorization it uses.</summary>
     public IResult Submit(SeedKiosk k, SubmitBody body)
     {
         var d = Data();
@@ -271,25 +279,25 @@ public sealed class KioskStore
         };
         if (refusal is { } r) return Fail(r.Item1, r.Item2, 409);
 
-        if (decision.Kind == PrintRules.KioskActionKind.Reprint)
-        {
-            var use = (p.Id, auths.IndexOf(decision.Authorization!));
-            _authUses[use] = _authUses.GetValueOrDefault(use) + 1;
-        }
         var job = new Job(p.Id, o, new PrintJob
         {
             Id = _nextJobId++, CreatedAt = DateTime.UtcNow, Status = PrintJobStatus.Submitted,
             JobType = decision.Kind == PrintRules.KioskActionKind.Reprint ? PrintJobType.Reprint : PrintJobType.Initial,
-        });
+        }) { Authorization = decision.Authorization is { } a ? auths.IndexOf(a) : null };
         _jobs.Add(job);
         if (body.IdempotencyKey is { } newKey) _byIdempotencyKey[newKey] = job;
         return Ok(JobInfoOf(job));
     }
 
-    /// <summary>Marks a job Completed, or Failed with the kiosk's reason when one is given.</summary>
+    /// <summary>
+    /// Marks a job Completed, or Failed with the kiosk's reason when one is given; a completed
+    /// reprint takes one use of its authorization, so a failed one leaves it open.
+    /// </summary>
     public IResult Finish(long jobId, FailBody? failure)
     {
         if (_jobs.FirstOrDefault(j => j.Print.Id == jobId) is not { } job) return Fail(NotFound, "This print job was not found.", 404);
+        if (failure is null && job.Authorization is int auth)
+            _authUses[(job.ParticipantId, auth)] = _authUses.GetValueOrDefault((job.ParticipantId, auth)) + 1;
         job.Print.Status = failure is null ? PrintJobStatus.Completed : PrintJobStatus.Failed;
         job.Failure = failure;
         return Ok();
@@ -301,10 +309,10 @@ public sealed class KioskStore
         return Ok();
     }
 
-    /// <summary>The image media/{id}.svg beside the seed file.</summary>
+    /// <summary>The image {id}.svg in the media folder.</summary>
     public IResult Media(int id)
     {
-        var file = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_path))!, "media", $"{id}.svg");
+        var file = Path.Combine(_media, $"{id}.svg");
         return File.Exists(file) ? Results.File(File.ReadAllBytes(file), "image/svg+xml") : Results.NotFound();
     }
 

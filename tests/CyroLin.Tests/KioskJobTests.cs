@@ -95,6 +95,10 @@ public sealed class KioskJobTests : IDisposable
         Assert.Equal(ScreenKind.Search, Ctl.Screen.Kind);
         await _k.SearchAsync("Nobody");
         Assert.Equal(ScreenKind.NoResults, Ctl.Screen.Kind);
+
+        _k.Edit(d => d["event"]!["status"] = "Disabled");
+        await _k.SearchAsync("sara");
+        Assert.Equal((ScreenKind.Blocked, BlockedReason.EventDisabled), (Ctl.Screen.Kind, Ctl.Screen.Blocked));
     }
 
     [Fact]
@@ -112,6 +116,10 @@ public sealed class KioskJobTests : IDisposable
 
         await Ctl.SelectResultAsync(await FindAsync("Farouk"));
         Assert.Equal(ScreenKind.DisabledParticipant, Ctl.Screen.Kind);
+
+        _k.Edit(d => d["config"]!["allowReprint"] = false);
+        await Ctl.SelectResultAsync(await FindAsync("Haddad"));
+        Assert.Equal((ScreenKind.Help, "reprint-disabled"), (Ctl.Screen.Kind, Ctl.Screen.Message));
     }
 
     [Fact]

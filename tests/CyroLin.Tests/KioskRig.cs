@@ -14,7 +14,7 @@ namespace CyroLin.Tests;
 
 public sealed class KioskRig : IDisposable
 {
-    public const string Login = "KIOSK-01", Password = "door-one-2026";
+    public const string Login = "KIOSK-01", Password = "DOOR-ONE-2026";
 
     private readonly string _dir = Directory.CreateTempSubdirectory("cyrolin-").FullName;
     private readonly WebApplicationFactory<Program> _server;
