@@ -297,7 +297,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Skipped while booting and on the login screen. The last error goes out with the heartbeat
-    /// and is cleared on success; a failed heartbeat stores its own message for the next beat.
+    /// and is cleared on success, unless a newer error was recorded while it was on its way; a
+    /// failed heartbeat stores its own message for the next beat.
     /// </summary>
     private async void Heartbeat_Elapsed(object? sender, EventArgs e)
     {
@@ -305,8 +306,9 @@ public partial class MainWindow : Window
         _heartbeatRunning = true;
         try
         {
-            await _ctl.HeartbeatAsync(_lastError);
-            _lastError = null;
+            var sent = _lastError;
+            await _ctl.HeartbeatAsync(sent);
+            if (_lastError == sent) _lastError = null;
         }
         catch (Exception ex) { App.Log("Heartbeat: " + ex); _lastError = ex.Message; }
         finally { _heartbeatRunning = false; }

@@ -85,6 +85,9 @@ public static class SvgRenderer
                 // left to right across the shape's bounding box; "50%" becomes 0.5.
                 var x2 = Pct(Attr(g, "x2"), 1); var y2 = Pct(Attr(g, "y2"));
                 var lb = new LinearGradientBrush(stops, new SysOp(x1, y1), new SysOp(x2, y2));
+                // With gradientUnits="userSpaceOnUse" the coordinates are drawing units, not
+                // fractions of the shape's bounding box.
+                if (Attr(g, "gradientUnits") == "userSpaceOnUse") lb.MappingMode = BrushMappingMode.Absolute;
                 // Frozen so one instance can be shared by every shape that references it; BrushFor
                 // clones it when it needs a different opacity.
                 lb.Freeze();

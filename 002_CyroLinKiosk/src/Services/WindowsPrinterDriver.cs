@@ -34,7 +34,7 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
         // Asset ids are widened to int? to match PreloadAsync's parameter.
         await _assets.PreloadAsync(BadgeLayout.AssetIds(r.Template, r.Values, r.Event).Select(i => (int?)i), ct);
         System.Printing.PrintQueue queue;
-        System.Printing.LocalPrintServer server;
+        System.Printing.LocalPrintServer? server = null;
         try
         {
             server = new System.Printing.LocalPrintServer();
@@ -43,7 +43,8 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
         catch (System.Printing.PrintSystemException ex)
         {
             // A spooler exception while opening the server or finding the queue is reported as a
-            // disconnected printer.
+            // disconnected printer, and a server that did open is disposed.
+            server?.Dispose();
             return PrintOutcome.Fail(PrintFailure.PrinterDisconnected, "Printer disconnected", ex.Message);
         }
 

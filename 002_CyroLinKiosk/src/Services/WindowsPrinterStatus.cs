@@ -28,10 +28,12 @@ public sealed class WindowsPrinterStatus : IPrinterStatusProvider
         try
         {
             // If the direct lookup throws, local and connected queues are matched by FullName or
-            // short Name, ignoring case.
-            return server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                         .FirstOrDefault(q => string.Equals(q.FullName, name, StringComparison.OrdinalIgnoreCase)
+            // short Name, ignoring case; the collection and every queue but the match are disposed.
+            using var queues = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            var found = queues.FirstOrDefault(q => string.Equals(q.FullName, name, StringComparison.OrdinalIgnoreCase)
                                             || string.Equals(q.Name, name, StringComparison.OrdinalIgnoreCase));
+            foreach (var q in queues) if (q != found) q.Dispose();
+            return found;
         }
         catch (PrintSystemException) { return null; }
     }
@@ -81,7 +83,11 @@ public sealed class WindowsPrinterStatus : IPrinterStatusProvider
                     // Driver and port stay null when they cannot be read, but the printer is still
                     // listed.
                     try { driver = q.QueueDriver?.Name; port = q.QueuePort?.Name; } catch (PrintSystemException) { }
-                    list.Add(new HeartbeatPrinter(q.FullName, driver, port, q.FullName == defaultName, StateOf(q).ToString()));
+                    // A queue whose state cannot be refreshed, such as an unreachable connected
+                    // printer, is listed as Offline instead of emptying the whole list.
+                    var state = PrinterState.Offline;
+                    try { state = StateOf(q); } catch (PrintSystemException) { }
+                    list.Add(new HeartbeatPrinter(q.FullName, driver, port, q.FullName == defaultName, state.ToString()));
                 }
             }
             return list;

@@ -49,9 +49,11 @@ public sealed class RotatorView : Grid
         var top = _aOnTop ? _b : _a; var btm = _aOnTop ? _a : _b;
         top.Source = img; _back.Source = img;
         // With no previous image, as on the first call, or with reduced motion, the swap is
-        // instant instead of a 700 ms crossfade.
+        // instant instead of a 700 ms crossfade; the values held by an earlier crossfade are
+        // removed first, since they would override the opacities set here.
         if (Theme.ReduceMotion || btm.Source is null)
         {
+            top.BeginAnimation(OpacityProperty, null); btm.BeginAnimation(OpacityProperty, null);
             top.Opacity = 1; btm.Opacity = 0;
         }
         else
