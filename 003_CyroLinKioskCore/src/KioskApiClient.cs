@@ -58,6 +58,7 @@ public sealed class KioskApiClient
         // The linked source ends the request on either the caller's token or the timeout,
         // whichever comes first: 15 seconds by default, or 30 for bootstrap.
         cts.CancelAfter(timeout ?? TimeSpan.FromSeconds(15));
+        var status = 0;
         try
         {
             // The path is sent relative with no leading slash, so it is appended to the base
@@ -71,6 +72,7 @@ public sealed class KioskApiClient
                 req.Content = JsonContent.Create(body, options: KioskJson.Options);
 
             using var res = await _http.SendAsync(req, cts.Token).ConfigureAwait(false);
+            status = (int)res.StatusCode;
             // The body is read whatever the status, so an error reply's code and message can still
             // be picked up.
             var raw = await res.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
@@ -80,8 +82,9 @@ public sealed class KioskApiClient
             if (!string.IsNullOrWhiteSpace(raw))
             {
                 // Only a JSON object counts as an envelope; an array, a bare value or unparseable
-                // text leaves parsed false and falls through to the status-based failure.
-                try { root = JsonDocument.Parse(raw).RootElement; parsed = root.ValueKind == JsonValueKind.Object; }
+                // text leaves parsed false and falls through to the status-based failure. The root is
+                // cloned so the pooled document can be disposed at once.
+                try { using (var doc = JsonDocument.Parse(raw)) root = doc.RootElement.Clone(); parsed = root.ValueKind == JsonValueKind.Object; }
                 catch (JsonException) { parsed = false; }
             }
 
@@ -127,8 +130,8 @@ public sealed class KioskApiClient
         catch (JsonException)
         {
             // Parse errors are caught earlier, so this catches a well-formed success whose data
-            // does not deserialize into T.
-            return new ApiResult<T>(false, default, "server", "The server sent an unexpected response.", 0);
+            // does not deserialize into T; the status of that response is kept.
+            return new ApiResult<T>(false, default, "server", "The server sent an unexpected response.", status);
         }
     }
 

@@ -456,9 +456,10 @@ public sealed class KioskController
 
         LastPrinterName = o.Printer.Name;
         Show(new Screen(ScreenKind.Printing) { Stage = PrintStage.Preparing });
-        // Stage reports only update the screen while it is still Printing, so a late report cannot
-        // overwrite the success or failure screen that follows.
-        var progress = new Progress<PrintStage>(st =>
+        // Stage reports run at once on the printing thread, so none is left over to race the
+        // success or failure screen that follows, and they only update the screen while it is
+        // still Printing.
+        var progress = new SyncProgress<PrintStage>(st =>
         {
             if (Screen.Kind == ScreenKind.Printing) Show(new Screen(ScreenKind.Printing) { Stage = st });
         });

@@ -300,7 +300,9 @@ public sealed class ParticipantDetail
     /// Explains why a participant was blocked. It is null when Action is "in_progress".
     /// </summary>
     public string? Reason { get; set; }
-    /// <summary>Source-key → value: publicFieldKeys ∪ photo ∪ email — the badge-render contract.</summary>
+    /// <summary>Source-key → value: publicFieldKeys ∪ photo ∪ email — the badge-render contract.
+    /// The deserializer fills this dictionary rather than replacing it, so keys stay case-insensitive.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> BadgeValues { get; set; } = new(System.StringComparer.OrdinalIgnoreCase);
 }
 

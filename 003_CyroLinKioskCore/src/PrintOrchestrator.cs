@@ -79,14 +79,18 @@ public sealed class PrintOrchestrator
         try
         {
             List<long> snapshot;
-            // The list is copied under the lock so the file I/O below runs without holding it.
-            lock (_pendingConfirmations) snapshot = _pendingConfirmations.ToList();
-            var dir = Path.GetDirectoryName(_pendingPath);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            // An empty queue deletes the file instead of writing an empty one, so the next startup
-            // reloads nothing.
-            if (snapshot.Count == 0) { if (File.Exists(_pendingPath)) File.Delete(_pendingPath); }
-            else File.WriteAllLines(_pendingPath, snapshot.Select(i => i.ToString(CultureInfo.InvariantCulture)));
+            // The lock is held through the file I/O as well, so two saves never overlap and an
+            // older copy of the list cannot overwrite or delete a newer one.
+            lock (_pendingConfirmations)
+            {
+                snapshot = _pendingConfirmations.ToList();
+                var dir = Path.GetDirectoryName(_pendingPath);
+                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                // An empty queue deletes the file instead of writing an empty one, so the next
+                // startup reloads nothing.
+                if (snapshot.Count == 0) { if (File.Exists(_pendingPath)) File.Delete(_pendingPath); }
+                else File.WriteAllLines(_pendingPath, snapshot.Select(i => i.ToString(CultureInfo.InvariantCulture)));
+            }
         }
         catch (IOException) { /* persistence is a convenience; the in-memory queue still holds */ }
         catch (UnauthorizedAccessException) { }
@@ -182,7 +186,7 @@ public sealed class PrintOrchestrator
                 // A definitive refusal ends the loop at once and is not queued; only network
                 // errors are retried.
                 if (!done.IsNetwork)
-                    return new Result(false, PrintFailure.Network, done.Code, done.Message, job);
+                    return new Result(false, null, done.Code, done.Message, job);
                 // The waits are 1, 3 and 5 seconds after attempts 0, 1 and 2. That includes a wait
                 // after the final attempt, so queuing happens about 9 seconds after the first try.
                 await Task.Delay(TimeSpan.FromSeconds(1 + attempt * 2), CancellationToken.None);

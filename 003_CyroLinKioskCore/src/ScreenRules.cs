@@ -64,7 +64,7 @@ public static class ScreenRules
             $"{staffDetail ?? "Configuration is incomplete."} Complete it in Badge Admin › Kiosk enabler."),
         BlockedReason.PrinterPaperOut => new("printer", "warn", "The printer is being refilled",
             "This kiosk will be ready again in a moment. You can also use another kiosk nearby.",
-            $"{printerName} reports paper out. Load badge stock, then tap Retry now."),
+            $"{printerName ?? "The printer"} reports paper out. Load badge stock, then tap Retry now."),
         _ => new("printer", "warn", "The badge printer is not available",
             "Please use another kiosk or visit the registration desk while we fix it.",
             $"{printerName ?? "The printer"} is not available ({staffDetail ?? "offline"}). Check power and cable, then tap Retry now."),

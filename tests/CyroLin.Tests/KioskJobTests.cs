@@ -228,6 +228,7 @@ public sealed class KioskJobTests : IDisposable
         Assert.Equal(["BLUE DUNE LABS", "DELEGATE", "Sara Ahmed"], items.Where(i => i.Text is not null).Select(i => i.Text).Order());
         Assert.Equal([1, 4], items.Where(i => i.Kind == BadgeLayout.ItemKind.Image).Select(i => i.AssetId));
         Assert.Equal("R-1001", items.Single(i => i.Kind == BadgeLayout.ItemKind.Qr).QrData);
+        Assert.Equal(4, BadgeLayout.ResolveAsset(new() { Src = "attr:Photo" }, values, Ctl.Config.Event));
         values.Remove("company");
         Assert.True(BadgeLayout.Build(delegates, values, Ctl.Config.Event).Single(i => i.Element.Text == "{company}").Missing);
 
