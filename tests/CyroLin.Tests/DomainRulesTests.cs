@@ -169,6 +169,7 @@ public sealed class AttributeValidatorTests
         Assert.True(AttributeValidator.TryParseDate("9 Mar 2026", out var d) && d == new DateOnly(2026, 3, 9));
         Assert.True(AttributeValidator.TryParseDate("46090", out d) && d == new DateOnly(2026, 3, 9));
         Assert.True(AttributeValidator.TryParseDate("2026-03-10T02:00:00+05:00", out d) && d == new DateOnly(2026, 3, 9));
+        Assert.True(AttributeValidator.TryParseDate("05/03/26", out d) && d == new DateOnly(2026, 3, 5));
         Assert.False(AttributeValidator.TryParseDate("soon", out _));
     }
 

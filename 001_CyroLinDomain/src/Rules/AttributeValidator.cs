@@ -60,6 +60,12 @@ public static class AttributeValidator
     ];
 
     /// <summary>
+    /// The invariant culture with a day-first short date, so the date-time fallback in
+    /// TryParseDate reads a slash date day first, as the exact formats do.
+    /// </summary>
+    private static readonly CultureInfo DayFirst = new("") { DateTimeFormat = { ShortDatePattern = "dd/MM/yyyy" } };
+
+    /// <summary>
     /// Both lists are compared after lowercasing, so "YES", "Y" and "True" all map to "Yes".
     /// </summary>
     private static readonly string[] Trues = ["yes", "true", "1", "y"];
@@ -263,8 +269,9 @@ public static class AttributeValidator
             return true;
         }
 
-        // ISO datetime ("2026-03-10T14:05:00Z") → date part.
-        if (DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var dt))
+        // ISO datetime ("2026-03-10T14:05:00Z") → date part; any other slash date, such as
+        // "05/03/26", is read day first.
+        if (DateTime.TryParse(v, DayFirst, DateTimeStyles.AdjustToUniversal, out var dt))
         {
             // AdjustToUniversal converts any offset to UTC first, so "…T02:00:00+05:00" yields the
             // previous day's date.

@@ -1,8 +1,9 @@
 /*
  * Builds English display plurals by looking only at the end of the trimmed name. Uncountable last
  * words, trailing digits or symbols, and names already ending in a single s are returned as typed.
- * Otherwise sibilant endings get "es", consonant plus y becomes "ies", and everything else gets
- * "s". A suffix is uppercased when the final letter is, so all-caps names stay all caps.
+ * Otherwise sibilant endings get "es", consonant plus y in the last word becomes "ies", and
+ * everything else gets "s". The "es" and "ies" suffixes are uppercased when the final letter is,
+ * and "s" when the name has no lowercase letter, so all-caps names stay all caps.
  */
 namespace CyroLin.Domain.Rules;
 
@@ -52,10 +53,10 @@ public static class Names
             return n + (char.IsUpper(n[^1]) ? "ES" : "es");
 
         // A consonant before y gives "Category" → "Categories"; a vowel before it, as in "Key",
-        // falls through to "Keys", and a lone "Y" becomes "Ys".
-        if (n.Length > 1 && (n[^1] is 'Y' or 'y') && "aeiouAEIOU".IndexOf(n[^2]) < 0)
+        // falls through to "Keys", and a last word that is a lone "Y" gives "Zone Ys".
+        if (last.Length > 1 && (last[^1] is 'Y' or 'y') && "aeiouAEIOU".IndexOf(last[^2]) < 0)
             return n[..^1] + (char.IsUpper(n[^1]) ? "IES" : "ies");
 
-        return n + "s";
+        return n + (n.Any(char.IsLower) ? "s" : "S");
     }
 }
