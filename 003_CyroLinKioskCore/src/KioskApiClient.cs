@@ -92,9 +92,9 @@ public sealed class KioskApiClient
             // absent and gets the fallbacks below.
             string? code = parsed && root.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString() : null;
             string? message = parsed && root.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
-            // Clone gives an element that no longer depends on the parsed document, so it stays
-            // usable after Send returns.
-            JsonElement? data = parsed && root.TryGetProperty("data", out var d) && d.ValueKind != JsonValueKind.Null ? d.Clone() : (JsonElement?)null;
+            // root is already a clone that no longer depends on the parsed document, so data taken
+            // from it stays usable after Send returns.
+            JsonElement? data = parsed && root.TryGetProperty("data", out var d) && d.ValueKind != JsonValueKind.Null ? d : (JsonElement?)null;
 
             // Both checks must pass: a 200 with "ok": false, or a 200 HTML page, is reported as a
             // failure.

@@ -78,12 +78,11 @@ public sealed class PrintOrchestrator
         if (_pendingPath is null) return;
         try
         {
-            List<long> snapshot;
             // The lock is held through the file I/O as well, so two saves never overlap and an
             // older copy of the list cannot overwrite or delete a newer one.
             lock (_pendingConfirmations)
             {
-                snapshot = _pendingConfirmations.ToList();
+                var snapshot = _pendingConfirmations.ToList();
                 var dir = Path.GetDirectoryName(_pendingPath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 // An empty queue deletes the file instead of writing an empty one, so the next
