@@ -132,7 +132,7 @@ public static class SvgRenderer
                 // Group opacity is applied once to the composed group with PushOpacity, not
                 // multiplied into the children (Merge leaves it out for g), and every push is
                 // paired with the Pop below.
-                double op = D(Attr(el, "opacity"), 1);
+                double op = D(Attr(el, "opacity") ?? StyleProp(el, "opacity"), 1);
                 if (op < 1) dc.PushOpacity(op);
                 DrawChildren(dc, el, s, grads);
                 if (op < 1) dc.Pop();
@@ -205,7 +205,7 @@ public static class SvgRenderer
         Attr(el, "fill") ?? StyleProp(el, "fill") ?? s.Fill,
         Attr(el, "stroke") ?? StyleProp(el, "stroke") ?? s.Stroke,
         D(Attr(el, "stroke-width") ?? StyleProp(el, "stroke-width"), s.StrokeWidth),
-        el.Name.LocalName == "g" ? s.Opacity : s.Opacity * D(Attr(el, "opacity"), 1),
+        el.Name.LocalName == "g" ? s.Opacity : s.Opacity * D(Attr(el, "opacity") ?? StyleProp(el, "opacity"), 1),
         D(Attr(el, "fill-opacity") ?? StyleProp(el, "fill-opacity"), s.FillOpacity),
         D(Attr(el, "stroke-opacity") ?? StyleProp(el, "stroke-opacity"), s.StrokeOpacity));
 

@@ -137,10 +137,14 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
                 try
                 {
                     queue.Refresh();
-                    foreach (var job in queue.GetPrintJobInfoCollection())
-                        if (string.Equals(job.Name, r.JobName, StringComparison.Ordinal)) { info = job; break; }
+                    // Every listed job but the match is disposed at once, and the match at the end of
+                    // this poll, so no spooler handle outlives the half-second step.
+                    using var jobs = queue.GetPrintJobInfoCollection();
+                    foreach (var job in jobs)
+                        if (info is null && string.Equals(job.Name, r.JobName, StringComparison.Ordinal)) info = job; else job.Dispose();
                 }
                 catch (System.Printing.PrintSystemException) { }
+                using var polled = info;
 
                 var st = WindowsPrinterStatus.StateOf(queue);
                 if (info is not null)
