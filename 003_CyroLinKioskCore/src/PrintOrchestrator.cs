@@ -78,17 +78,16 @@ public sealed class PrintOrchestrator
         if (_pendingPath is null) return;
         try
         {
-            // The lock is held through the file I/O as well, so two saves never overlap and an
-            // older copy of the list cannot overwrite or delete a newer one.
+            // The list is written under its lock, so two saves never overlap and an older state of
+            // the list cannot overwrite or delete a newer one.
             lock (_pendingConfirmations)
             {
-                var snapshot = _pendingConfirmations.ToList();
                 var dir = Path.GetDirectoryName(_pendingPath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 // An empty queue deletes the file instead of writing an empty one, so the next
                 // startup reloads nothing.
-                if (snapshot.Count == 0) { if (File.Exists(_pendingPath)) File.Delete(_pendingPath); }
-                else File.WriteAllLines(_pendingPath, snapshot.Select(i => i.ToString(CultureInfo.InvariantCulture)));
+                if (_pendingConfirmations.Count == 0) { if (File.Exists(_pendingPath)) File.Delete(_pendingPath); }
+                else File.WriteAllLines(_pendingPath, _pendingConfirmations.Select(i => i.ToString(CultureInfo.InvariantCulture)));
             }
         }
         catch (IOException) { /* persistence is a convenience; the in-memory queue still holds */ }
