@@ -2,9 +2,9 @@
  * Defines the JSON-backed settings for printers, per-object print options and kiosks, plus fixed
  * string catalogues for statuses, attribute types, time zones and event permissions. The three
  * settings classes follow one pattern: Parse turns stored text into an instance, and ToJson writes
- * it back with the shared options in J, so names stay the same both ways. JSON properties that are
- * missing keep their initializer defaults. Each catalogue class exposes constants plus an All
- * array, which lookups such as IsValid, IsKnown and LabelOf search.
+ * it back with the shared options in SettingsJson, so names stay the same both ways. JSON
+ * properties that are missing keep their initializer defaults. Each catalogue class exposes
+ * constants plus an All array, which lookups such as IsValid, IsKnown and LabelOf search.
  */
 using System.Text.Json;
 
@@ -16,7 +16,7 @@ namespace CyroLin.Domain;
 /// this file uses this one instance, so changing it changes the stored format of all three settings
 /// classes.
 /// </summary>
-internal static class J { public static readonly JsonSerializerOptions O = new(JsonSerializerDefaults.Web); }
+internal static class SettingsJson { public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web); }
 
 /// <summary>
 /// Print tuning persisted as JSON on <see cref="Objects.PrinterDevice.SettingsJson"/>.
@@ -128,7 +128,7 @@ public sealed class PrinterSettings
     public static PrinterSettings Parse(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return new();
-        try { return JsonSerializer.Deserialize<PrinterSettings>(json, J.O) ?? new(); }
+        try { return JsonSerializer.Deserialize<PrinterSettings>(json, SettingsJson.Options) ?? new(); }
         catch (JsonException) { return new(); }
     }
 
@@ -136,7 +136,7 @@ public sealed class PrinterSettings
     /// Writes every property, defaults and null PageW/PageH included, under the camelCase names
     /// that Parse reads back.
     /// </summary>
-    public string ToJson() => JsonSerializer.Serialize(this, J.O);
+    public string ToJson() => JsonSerializer.Serialize(this, SettingsJson.Options);
 }
 
 /// <summary>
@@ -161,10 +161,10 @@ public sealed class ObjectPrintConfig
     public static ObjectPrintConfig Parse(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return new();
-        try { return JsonSerializer.Deserialize<ObjectPrintConfig>(json, J.O) ?? new(); }
+        try { return JsonSerializer.Deserialize<ObjectPrintConfig>(json, SettingsJson.Options) ?? new(); }
         catch (JsonException) { return new(); }
     }
-    public string ToJson() => JsonSerializer.Serialize(this, J.O);
+    public string ToJson() => JsonSerializer.Serialize(this, SettingsJson.Options);
 }
 
 /// <summary>
@@ -251,10 +251,10 @@ public sealed class KioskConfig
     public static KioskConfig Parse(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return new();
-        try { return JsonSerializer.Deserialize<KioskConfig>(json, J.O) ?? new(); }
+        try { return JsonSerializer.Deserialize<KioskConfig>(json, SettingsJson.Options) ?? new(); }
         catch (JsonException) { return new(); }
     }
-    public string ToJson() => JsonSerializer.Serialize(this, J.O);
+    public string ToJson() => JsonSerializer.Serialize(this, SettingsJson.Options);
 }
 
 /// <summary>Lifecycle status of an event.</summary>

@@ -18,10 +18,10 @@ public sealed class MemoryTokenStore : ITokenStore
     /// A single slot: Save overwrites any earlier token, and Clear sets it to null so HasToken
     /// reads false.
     /// </summary>
-    private string? _t;
-    public string? Load() => _t;
-    public void Save(string token) => _t = token;
-    public void Clear() => _t = null;
+    private string? _token;
+    public string? Load() => _token;
+    public void Save(string token) => _token = token;
+    public void Clear() => _token = null;
 }
 
 /// <summary>Strongly-typed kiosk API client. Never throws on HTTP/transport failure — returns an <see cref="ApiResult{T}"/>.</summary>

@@ -666,7 +666,7 @@ public sealed class SyncProgress<T> : IProgress<T>
     /// Report calls the delegate straight away on the calling thread, with no queuing or context
     /// switch.
     /// </summary>
-    private readonly Action<T> _a;
-    public SyncProgress(Action<T> a) => _a = a;
-    public void Report(T value) => _a(value);
+    private readonly Action<T> _report;
+    public SyncProgress(Action<T> report) => _report = report;
+    public void Report(T value) => _report(value);
 }

@@ -53,16 +53,16 @@ public partial class App : Application
         };
 
         var assets = new AssetCache(api);
-        var wmiStatus = new WindowsPrinterStatus();
+        var printerStatus = new WindowsPrinterStatus();
         var printerDriver = new WindowsPrinterDriver(assets);
         var orchestrator = new PrintOrchestrator(
             api,
             printerDriver,
-            wmiStatus,
+            printerStatus,
             System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyroLin", "pending-confirmations.txt"));
-        var controller = new KioskController(api, wmiStatus, orchestrator, null);
+        var controller = new KioskController(api, printerStatus, orchestrator, null);
 
-        var window = new MainWindow(controller, settings, assets, wmiStatus, printerDriver);
+        var window = new MainWindow(controller, settings, assets, printerStatus, printerDriver);
         MainWindow = window;
         window.Show();
     }

@@ -15,7 +15,6 @@ using System.Xml;
 using System.Xml.Linq;
 using Color = System.Windows.Media.Color;
 using FontStyles = System.Windows.FontStyles;
-using SysOp = System.Windows.Point;
 
 namespace CyroLin.Kiosk.Services;
 
@@ -32,7 +31,7 @@ public static class SvgRenderer
     /// Invariant culture makes "0.5" parse as one half whatever the machine's locale is, so numbers
     /// written with a decimal comma fall back to defaults.
     /// </summary>
-    private static readonly CultureInfo C = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     public static ImageSource? TryRender(byte[] bytes)
     {
@@ -84,7 +83,7 @@ public static class SvgRenderer
                 // x2 defaults to 1 and the others to 0, so a gradient without coordinates runs
                 // left to right across the shape's bounding box; "50%" becomes 0.5.
                 var x2 = Pct(Attr(g, "x2"), 1); var y2 = Pct(Attr(g, "y2"));
-                var lb = new LinearGradientBrush(stops, new SysOp(x1, y1), new SysOp(x2, y2));
+                var lb = new LinearGradientBrush(stops, new Point(x1, y1), new Point(x2, y2));
                 // With gradientUnits="userSpaceOnUse" the coordinates are drawing units, not
                 // fractions of the shape's bounding box.
                 if (Attr(g, "gradientUnits") == "userSpaceOnUse") lb.MappingMode = BrushMappingMode.Absolute;
@@ -145,9 +144,9 @@ public static class SvgRenderer
             {
                 "rect" => new RectangleGeometry(new Rect(D(Attr(el, "x")), D(Attr(el, "y")), Math.Max(0, D(Attr(el, "width"))), Math.Max(0, D(Attr(el, "height")))),
                     D(Attr(el, "rx") ?? Attr(el, "ry")), D(Attr(el, "ry") ?? Attr(el, "rx"))),
-                "circle" => new EllipseGeometry(new SysOp(D(Attr(el, "cx")), D(Attr(el, "cy"))), D(Attr(el, "r")), D(Attr(el, "r"))),
-                "ellipse" => new EllipseGeometry(new SysOp(D(Attr(el, "cx")), D(Attr(el, "cy"))), D(Attr(el, "rx")), D(Attr(el, "ry"))),
-                "line" => new LineGeometry(new SysOp(D(Attr(el, "x1")), D(Attr(el, "y1"))), new SysOp(D(Attr(el, "x2")), D(Attr(el, "y2")))),
+                "circle" => new EllipseGeometry(new Point(D(Attr(el, "cx")), D(Attr(el, "cy"))), D(Attr(el, "r")), D(Attr(el, "r"))),
+                "ellipse" => new EllipseGeometry(new Point(D(Attr(el, "cx")), D(Attr(el, "cy"))), D(Attr(el, "rx")), D(Attr(el, "ry"))),
+                "line" => new LineGeometry(new Point(D(Attr(el, "x1")), D(Attr(el, "y1"))), new Point(D(Attr(el, "x2")), D(Attr(el, "y2")))),
                 "path" => SafePath(Attr(el, "d")),
                 "polygon" => SafePath(Poly(Attr(el, "points"), true)),
                 "polyline" => SafePath(Poly(Attr(el, "points"), false)),
@@ -182,7 +181,7 @@ public static class SvgRenderer
         var family = (Attr(el, "font-family") ?? "Segoe UI").Split(',')[0].Trim('\'', '"', ' ');
         // When the fill resolves to nothing, for example "none", the text is still drawn in black.
         var brush = BrushFor(st.Fill ?? "#000", st.FillOpacity * st.Opacity, grads) ?? Brushes.Black;
-        var ft = new FormattedText(txt.Trim(), C, System.Windows.FlowDirection.LeftToRight,
+        var ft = new FormattedText(txt.Trim(), Invariant, System.Windows.FlowDirection.LeftToRight,
             new Typeface(new System.Windows.Media.FontFamily(family + ", Segoe UI"), FontStyles.Normal, weight, FontStretches.Normal),
             size, brush, 1.0);
         double x = D(Attr(el, "x")), y = D(Attr(el, "y"));
@@ -191,7 +190,7 @@ public static class SvgRenderer
         if (anchor == "middle") x -= ft.Width / 2; else if (anchor == "end") x -= ft.Width;
         // SVG y marks the baseline while FormattedText is drawn from its top, so the baseline
         // height is subtracted; with y = 50 and a baseline of 12 the top is 38.
-        dc.DrawText(ft, new SysOp(x, y - ft.Baseline));
+        dc.DrawText(ft, new Point(x, y - ft.Baseline));
     }
 
     private sealed record Style(string? Fill, string? Stroke, double StrokeWidth, double Opacity, double FillOpacity, double StrokeOpacity);
@@ -302,7 +301,7 @@ public static class SvgRenderer
         if (string.IsNullOrWhiteSpace(s)) return fallback;
         s = s.Trim();
         if (s.EndsWith("px")) s = s[..^2];
-        return double.TryParse(s, NumberStyles.Float, C, out var v) ? v : fallback;
+        return double.TryParse(s, NumberStyles.Float, Invariant, out var v) ? v : fallback;
     }
     /// <summary>
     /// "50%" gives 0.5 and a plain number passes through unchanged; a percent value that does not
