@@ -94,7 +94,7 @@ public sealed class KioskApiClient
             string? message = parsed && root.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
             // root is already a clone that no longer depends on the parsed document, so data taken
             // from it stays usable after Send returns.
-            JsonElement? data = parsed && root.TryGetProperty("data", out var d) && d.ValueKind != JsonValueKind.Null ? d : (JsonElement?)null;
+            JsonElement? data = parsed && root.TryGetProperty("data", out var d) && d.ValueKind != JsonValueKind.Null ? d : null;
 
             // Both checks must pass: a 200 with "ok": false, or a 200 HTML page, is reported as a
             // failure.

@@ -33,13 +33,9 @@ public partial class MainWindow
         var showPhoto = _ctl.Config?.Config.ShowPhoto ?? false;
         // A single match takes the full width; more matches are laid out two per row.
         var grid = new UniformGrid { Columns = results.Count == 1 ? 1 : 2 };
-        foreach (var r in results)
-        {
-            // Copied into a local so each card's handler selects its own match.
-            var card = r;
+        foreach (var card in results)
             grid.Children.Add(Ui.Tap(ResultCardView(card, showPhoto),
                 () => _ = Run(() => _ctl.SelectResultAsync(card))));
-        }
         // The list scrolls vertically by touch once it passes 620 pixels.
         var scroll = new ScrollViewer { Content = grid, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, PanningMode = PanningMode.VerticalOnly, MaxHeight = 620, Margin = new Thickness(0, 32, 0, 0) };
@@ -64,7 +60,7 @@ public partial class MainWindow
             Background = r.Disabled ? Theme.Line : Theme.Blue50, ClipToBounds = true, VerticalAlignment = VerticalAlignment.Top,
             Child = Ui.T(Initials(r.DisplayName), 40, r.Disabled ? Theme.Text3 : Theme.Blue, FontWeights.ExtraBold,
                 wrap: true, align: TextAlignment.Center, width: double.PositiveInfinity) };
-        ((avatar.Child as TextBlock)!).VerticalAlignment = VerticalAlignment.Center;
+        ((TextBlock)avatar.Child).VerticalAlignment = VerticalAlignment.Center;
         // Photos load in the background only when the config shows photos and the match has a
         // photo asset.
         if (showPhoto && r.PhotoAssetId is { } photoId) _ = LoadAvatarAsync(avatar, photoId);

@@ -200,7 +200,7 @@ public partial class MainWindow
         }
         var logo = new Image { Source = Packed("logo.png"), Height = 110, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center };
         var content = Ui.V(logo, Ui.M<TextBlock>(Ui.H("Getting this kiosk ready…", 56, align: TextAlignment.Center, width: double.PositiveInfinity), 0, 56, 0, 0), steps);
-        ((content.Children[1] as FrameworkElement)!).HorizontalAlignment = HorizontalAlignment.Center;
+        ((FrameworkElement)content.Children[1]).HorizontalAlignment = HorizontalAlignment.Center;
         return Centered(content);
     }
 
@@ -543,8 +543,6 @@ public partial class MainWindow
         var grid = new UniformGrid { Columns = Math.Clamp(objects.Count, 1, 3), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 48, 0, 0) };
         foreach (var o in objects)
         {
-            // Copied into a local so each tile's handler selects its own badge type.
-            var id = o.Id;
             // Falls back to blue when the badge type's color cannot be turned into a brush.
             var color = BadgeRenderer.BrushOf(o.Color, Theme.Blue);
             var tile = new Border
@@ -559,7 +557,7 @@ public partial class MainWindow
                     Ui.T("Tap to continue", 24, Theme.Text3, FontWeights.Medium)),
             };
             // Tapping a tile hands the chosen badge type id to the controller.
-            grid.Children.Add(Ui.Tap(tile, () => _ctl.SelectCategory(id)));
+            grid.Children.Add(Ui.Tap(tile, () => _ctl.SelectCategory(o.Id)));
         }
         var back = Ui.Btn("Back", Ui.BtnKind.Light, () => { _ctl.Back(); return Task.CompletedTask; }, "arrow-left", 96, 30, 0);
         back.HorizontalAlignment = HorizontalAlignment.Center; back.Margin = new Thickness(0, 48, 0, 0);

@@ -64,10 +64,8 @@ public partial class MainWindow
 
         // Three columns give rows 1–3, 4–6, 7–9 and then Clear, 0, ⌫.
         var digits = new UniformGrid { Columns = 3, Width = 540, Margin = new Thickness(0, 24, 0, 0) };
-        foreach (var k in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "Clear", "0", "⌫" })
+        foreach (var key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "Clear", "0", "⌫" })
         {
-            // Copied so each key's handler sends its own label.
-            var key = k;
             var pad = new Border { Height = 100, Margin = new Thickness(8), CornerRadius = new CornerRadius(20), Background = Theme.Bg, BorderBrush = Theme.Line, BorderThickness = new Thickness(2),
                 Child = new TextBlock { Text = key, FontSize = key.Length > 1 ? 28 : 40, FontWeight = FontWeights.Bold, FontFamily = Theme.Display, Foreground = Theme.Ink, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
             digits.Children.Add(Ui.Tap(pad, () => PinKey(key)));

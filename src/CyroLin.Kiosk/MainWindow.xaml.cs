@@ -529,7 +529,7 @@ public partial class MainWindow : Window
     {
         // Staff overlays and an active camera screen are never replaced by the prompt
         if (_overlay is OverlayKind.StaffPin or OverlayKind.StaffPanel or OverlayKind.Camera) return;
-        _stillThereText = Ui.T($"For your privacy, this screen will reset in {10} seconds.",
+        _stillThereText = Ui.T($"For your privacy, this screen will reset in {InactivityTimer.PromptSeconds} seconds.",
             30, Theme.Text2, align: TextAlignment.Center, width: 820);
         var content = Ui.V(
             Ui.IconBadge("clock", "info", 120),

@@ -74,7 +74,7 @@ public sealed class WindowsPrinterDriver : IPrinterDriver
             var page = pages[0];
             // The queue's default ticket is cloned so that the edits below do not change the
             // queue's own ticket.
-            var ticket = (queue.DefaultPrintTicket?.Clone()) ?? new System.Printing.PrintTicket();
+            var ticket = queue.DefaultPrintTicket?.Clone() ?? new System.Printing.PrintTicket();
             ticket.PageMediaSize = new System.Printing.PageMediaSize(page.Width, page.Height);
             ticket.PageOrientation = page.Width > page.Height ? System.Printing.PageOrientation.Landscape : System.Printing.PageOrientation.Portrait;
             // Copies are kept between 1 and 5, so a request for 0 prints 1 and a request for 9
