@@ -15,21 +15,21 @@ public sealed class SearchRateLimiter
     /// <summary>Searches allowed per minute from this kiosk.</summary>
     public int PerMinute { get; set; } = 20;
 
-    readonly Queue<DateTime> _q = new();
+    readonly Queue<DateTime> _accepted = new();
 
     /// <summary>Records a search if there is capacity, otherwise reports how long to wait.</summary>
     public bool TryAcquire(DateTime now, out int waitSeconds)
     {
-        while (_q.Count > 0 && now - _q.Peek() >= TimeSpan.FromMinutes(1)) _q.Dequeue();
+        while (_accepted.Count > 0 && now - _accepted.Peek() >= TimeSpan.FromMinutes(1)) _accepted.Dequeue();
         // A PerMinute of 0 or below is treated as 1.
-        if (_q.Count >= Math.Max(1, PerMinute))
+        if (_accepted.Count >= Math.Max(1, PerMinute))
         {
             // The wait is how long until the oldest entry ages out, rounded up. If the oldest
             // entry is 42.3 s old, the wait is ceil(17.7) = 18.
-            waitSeconds = (int)Math.Ceiling(60 - (now - _q.Peek()).TotalSeconds);
+            waitSeconds = (int)Math.Ceiling(60 - (now - _accepted.Peek()).TotalSeconds);
             return false;
         }
-        _q.Enqueue(now);
+        _accepted.Enqueue(now);
         waitSeconds = 0;
         return true;
     }
